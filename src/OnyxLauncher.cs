@@ -173,7 +173,7 @@ internal class SplashForm : Form {
         fo.Interval = 28;
         fo.Tick += delegate {
             op -= 0.12;
-            if (op <= 0.02) { op = 0.0; fo.Stop(); Close(); }
+            if (op <= 0.02) { op = 0.0; fo.Stop(); anim.Dispose(); Close(); }
             Opacity = op;
         };
         fo.Start();

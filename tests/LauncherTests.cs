@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -73,6 +74,9 @@ public class LauncherTests {
         splash.BeginClose();
         splash.BeginClose();
         Pump(() => splash.IsDisposed);
+        // Once closed, the bar animation stops instead of ticking on while the engine runs.
+        Assert.False(((System.Windows.Forms.Timer)typeof(SplashForm).GetField("anim",
+            BindingFlags.NonPublic | BindingFlags.Instance).GetValue(splash)).Enabled);
     }
 
     static void Pump(Func<bool> done) {
