@@ -132,9 +132,9 @@ internal class SplashForm : Form {
 
         using (Pen p = new Pen(Color.FromArgb(38, 38, 43))) g.DrawRectangle(p, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
 
-        using (Font mono = new Font("Segoe UI", 15f, FontStyle.Bold)) {
+        using (Font large = new Font("Segoe UI", 15f, FontStyle.Bold)) {
             string t = "ONYX";
-            SizeF sz = g.MeasureString(t, mono);
+            SizeF sz = g.MeasureString(t, large);
             int d = 22, gap = 10;
             float total = d + gap + sz.Width;
             float left = (ClientSize.Width - total) / 2f;
@@ -150,7 +150,7 @@ internal class SplashForm : Form {
             // The notch is filled in the background colour, which cuts a hole in the diamond.
             using (SolidBrush bg = new SolidBrush(Color.FromArgb(12, 12, 16))) g.FillPolygon(bg, notch);
             using (SolidBrush tb = new SolidBrush(Color.FromArgb(238, 241, 252)))
-                g.DrawString(t, mono, tb, left + d + gap, cy - sz.Height / 2f);
+                g.DrawString(t, large, tb, left + d + gap, cy - sz.Height / 2f);
         }
 
         using (Font small = new Font("Segoe UI", 8.5f)) {
