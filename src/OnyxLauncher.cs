@@ -128,7 +128,7 @@ internal class SplashForm : Form {
     protected override void OnPaint(PaintEventArgs e) {
         Graphics g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        g.Clear(Color.FromArgb(12, 12, 16));
+        g.Clear(BackColor);
 
         using (Pen p = new Pen(Color.FromArgb(38, 38, 43))) g.DrawRectangle(p, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
 
@@ -148,7 +148,7 @@ internal class SplashForm : Form {
                 new Point((int)(left + d/2), (int)(cy - d/4)), new Point((int)(left + d/2 + d/4), (int)cy),
                 new Point((int)(left + d/2), (int)(cy + d/4)), new Point((int)(left + d/2 - d/4), (int)cy) };
             // The notch is filled in the background colour, which cuts a hole in the diamond.
-            using (SolidBrush bg = new SolidBrush(Color.FromArgb(12, 12, 16))) g.FillPolygon(bg, notch);
+            using (SolidBrush bg = new SolidBrush(BackColor)) g.FillPolygon(bg, notch);
             using (SolidBrush tb = new SolidBrush(Color.FromArgb(238, 241, 252)))
                 g.DrawString(t, large, tb, left + d + gap, cy - sz.Height / 2f);
         }
